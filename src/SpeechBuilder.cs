@@ -221,7 +221,7 @@ namespace audSpeechBuilder
                         // stops the build.
                         if (!painTag.Equals("") && (byte)(Hash.Generate(painTag) & 0xff) != voiceEntry.PainHash)
                         {
-                            Console.WriteLine("Mismatched pain tags for voice {0}", t.Value);
+                            Console.WriteLine("Mismatched pain tags for voice {0}", voiceName);
                             throw new Exception("Mismatched pain tags for voice.");
                         }
                     }
@@ -229,7 +229,7 @@ namespace audSpeechBuilder
                 }
                 else
                 {
-                    Console.WriteLine("Ignoring voice tag {0}", t.Value);
+                    Console.WriteLine("Ignoring voice tag {0}", t.Attribute("value").Value);
                 }
             }
         }
@@ -324,8 +324,8 @@ namespace audSpeechBuilder
 
                 foreach (XElement x in node.Ancestors())
                 {
-                    // Every ancestor is searched and a later match overwrites an earlier one, so
-                    // the outermost ancestor with the tag wins.
+                    // Ancestors are searched from the nearest out, so the nearest one with the
+                    // tag wins.
                     foreach (XElement y in x.Elements("Tag"))
                     {
                         if (y.Attribute("name").Value == "variationData")
@@ -333,6 +333,10 @@ namespace audSpeechBuilder
                             variationData = y;
                             break;
                         }
+                    }
+                    if (variationData != null)
+                    {
+                        break;
                     }
                 }
                 //Allow it to fail if we still couldn't find the node.
