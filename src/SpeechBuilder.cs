@@ -401,7 +401,7 @@ namespace audSpeechBuilder
             {
                 // Must be taken before the sorted contexts are written so it points at this
                 // voice's first row.
-                speechEntry.ContextOffsetBytes = (UInt32)writer.Tell() - writeStartBytes;
+                speechEntry.ContextOffsetBytes = writer.Tell() - writeStartBytes;
                 // Contexts are sorted by hash within each voice, and voices are written in list
                 // order here, matching the offsets recorded above.
                 foreach (VoiceContextEntry voiceContext in from x in speechEntry.Contexts orderby x.NameHash select x)
