@@ -105,8 +105,7 @@ namespace audSpeechBuilder
                 // The transformed XML is buffered in memory and reloaded, so everything after this
                 // works on the new document.
                 xslt.Transform(m_doc.CreateReader(), null, output);
-                TextReader tr = new StringReader(sb.ToString());
-                m_doc = XDocument.Load(tr);
+                m_doc = XDocument.Load(new StringReader(sb.ToString()));
             }
         }
 
@@ -150,7 +149,7 @@ namespace audSpeechBuilder
                     // A missing dot or underscore makes the length negative or out of range; the
                     // catch turns that into a reported error too.
                     string variationNumber = waveName.Substring(lastUnderscore + 1, waveName.IndexOf('.') - lastUnderscore - 1);
-                    byte num = Byte.Parse(variationNumber);
+                    Byte.Parse(variationNumber);
                 }
                 catch (System.Exception)
                 {
@@ -274,12 +273,10 @@ namespace audSpeechBuilder
                         voiceContext.VariationData = new List<VariationDataEntry>();
                         voiceContext.ContextData = FindContextData(wave);
 
-                        var hash = new rage.ToolLib.Hash { Value = bankName };
                         // The bank name is stored once in the string table and the context holds
                         // its index.
-                        m_stringTable.Add(hash);
-                        int index = m_stringTable.IndexOf(bankName);
-                        voiceContext.BankNameIndex = (uint)index;
+                        m_stringTable.Add(new rage.ToolLib.Hash { Value = bankName });
+                        voiceContext.BankNameIndex = (uint)m_stringTable.IndexOf(bankName);
 
                         contexts.Add(voiceContext);
                         m_totalNumberOfContexts++;
